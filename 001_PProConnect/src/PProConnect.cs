@@ -158,8 +158,8 @@ namespace PProConnect
             {
                 Console.WriteLine("ERROR: Failure to reach liveconnect service!");
                 sLastResponse = null;
-                // The error object has no "response" key, so callers that read "response" get a
-                // null string from it.
+                // The error object has no "response" key, so callers compare "PASS" against the
+                // null they read from it and take the request as failed.
                 return JObject.Parse("{ 'error': " + JsonConvert.ToString(ex.Message) + " }");
             }
 
@@ -209,7 +209,7 @@ namespace PProConnect
                 return false;
             }
 
-            return (((string)jsonRecived["response"]).Equals("PASS"));
+            return "PASS".Equals((string)jsonRecived["response"]);
         }
 
         public bool UserAuthenticate(string sUserId)
@@ -226,7 +226,7 @@ namespace PProConnect
                 return false;
             }
 
-            if (!((string)jsonRecived["response"]).Equals("PASS"))
+            if (!"PASS".Equals((string)jsonRecived["response"]))
             {
                 return false;
             }
@@ -258,7 +258,7 @@ namespace PProConnect
                                                     sSetsys + "}");
 
             JObject jsonRecived = SendHttpsRequest(jsonSend);
-            if (!((string)jsonRecived["response"]).Equals("PASS"))
+            if (!"PASS".Equals((string)jsonRecived["response"]))
             {
                 return false;
             }
@@ -403,7 +403,7 @@ namespace PProConnect
 
 
                 //If we failed to send off the batch.
-                if (!((string)SendHttpsRequest(jsonSend)["response"]).Equals("PASS"))
+                if (!"PASS".Equals((string)SendHttpsRequest(jsonSend)["response"]))
                 {
                     break;
                 }

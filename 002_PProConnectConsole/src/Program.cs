@@ -60,9 +60,7 @@ namespace PProConnectConsole
                     }
                 }
             }
-            // All four options are required despite the usage text; a missing --output throws
-            // rather than printing to stdout.
-            if (input == null || lc_url == null || version == null || output == null)
+            if (input == null || lc_url == null || version == null)
             {
                 throw new Exception("Required options not specified");
             }
@@ -90,7 +88,14 @@ namespace PProConnectConsole
                 Console.WriteLine("In file {0}\n\nOut file {1}", inTxt, outTxt);
             }
 
-            File.WriteAllText(output, outTxt);
+            if (output == null)
+            {
+                Console.WriteLine(outTxt);
+            }
+            else
+            {
+                File.WriteAllText(output, outTxt);
+            }
         }
     }
 }
