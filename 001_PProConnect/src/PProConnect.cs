@@ -309,6 +309,10 @@ namespace PProConnect
                                                     sSetsys + "}");
 
             JObject jsonRecived = SendHttpsRequest(jsonSend);
+            if (!"PASS".Equals((string)jsonRecived["response"]))
+            {
+                return "";
+            }
 
             var responseData = jsonRecived["responseData"];
 

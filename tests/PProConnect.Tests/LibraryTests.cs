@@ -47,6 +47,19 @@ namespace PProConnect.Tests
         }
 
         [Fact]
+        public void RequestsAnswerFalseOrEmptyWhenTheServiceCannotBeReached()
+        {
+            PProConnect connect = SignedInWithSettings(StandIn.Start(out _));
+            connect.sLiveconnectURL = "http://127.0.0.1:" + StandIn.FreePort() + "/";
+
+            // No scan batch can be reserved and no saveBatch can be sent.
+            Assert.False(connect.SendDocumentData(Documents(1)));
+            Assert.Equal("", connect.GetNextBatch());
+            Assert.False(connect.GetSettings());
+            Assert.False(connect.UserAuthenticate("OPERATOR1"));
+        }
+
+        [Fact]
         public void UserAuthenticateSignsInKnownUsersAndSignsTheirRequests()
         {
             string sUrl = StandIn.Start(out _);
