@@ -26,7 +26,7 @@ namespace PProConnect
     public class PProConnect : _PProConnect
     {
         public string sLiveconnectURL { get; set; }
-        private HttpWebRequest lcRequeset;
+        private HttpWebRequest lcRequest;
         private bool bDebugMode;
         private string sMCSP;
         private string sSetsys = "";
@@ -80,10 +80,10 @@ namespace PProConnect
         public string SendJSON(string sJSONRequest)
         {
             Console.WriteLine(sJSONRequest);
-            JObject jsonRecived = SendHttpsRequest(JObject.Parse(sJSONRequest));
-            if(jsonRecived != null)
+            JObject jsonReceived = SendHttpsRequest(JObject.Parse(sJSONRequest));
+            if(jsonReceived != null)
             {
-                return jsonRecived.ToString();
+                return jsonReceived.ToString();
             }
             else
             {
@@ -99,9 +99,9 @@ namespace PProConnect
 
               
                 //Prepair a connection to the liveconnect service
-                lcRequeset = (HttpWebRequest)WebRequest.Create(sLiveconnectURL);
-                lcRequeset.ContentType = "application/json";
-                lcRequeset.Method = "POST";
+                lcRequest = (HttpWebRequest)WebRequest.Create(sLiveconnectURL);
+                lcRequest.ContentType = "application/json";
+                lcRequest.Method = "POST";
 
                 //Add the current PPro-connect version number
                 Request.Add("version", sVersionNumber);
@@ -117,11 +117,11 @@ namespace PProConnect
 
                     // JsonConvert.ToString quotes and escapes the user id, so it is embedded as a
                     // JSON string literal.
-                    JObject sUserToken = JObject.Parse("{'userToken': {'nonce':'" + nonce + "','tokenId':" + JsonConvert.ToString(sUserId) + "," +
+                    JObject jsonUserToken = JObject.Parse("{'userToken': {'nonce':'" + nonce + "','tokenId':" + JsonConvert.ToString(sUserId) + "," +
                                                                                     "'tokenSig':'" + hashedToken + "'}}");
 
 
-                    Request.Merge(sUserToken);
+                    Request.Merge(jsonUserToken);
                 }
 
                 //Send off the JSON reuqest.
@@ -129,30 +129,30 @@ namespace PProConnect
                 {
                     Console.WriteLine("Request:" + Request.ToString());
                 }
-                using (var streamWriter = new StreamWriter(lcRequeset.GetRequestStream()))
+                using (var streamWriter = new StreamWriter(lcRequest.GetRequestStream()))
                 {
                     streamWriter.Write(Request.ToString());
                 }
 
-                string sURLRespose;
+                string sURLResponse;
 
 
                 //Recived the responed.
-                using (var streamReader = new StreamReader(lcRequeset.GetResponse().GetResponseStream()))
+                using (var streamReader = new StreamReader(lcRequest.GetResponse().GetResponseStream()))
                 {
-                    sURLRespose = streamReader.ReadToEnd();
+                    sURLResponse = streamReader.ReadToEnd();
                 }
 
                 if (bDebugMode)
                 {
-                    Console.WriteLine("Response:" + JObject.Parse(sURLRespose)?.ToString());
+                    Console.WriteLine("Response:" + JObject.Parse(sURLResponse)?.ToString());
                 }
 
-                sLastResponse = sURLRespose;
+                sLastResponse = sURLResponse;
 
                 // A response that is not JSON throws here and is handled by the catch. In that
                 // case sLastResponse ends up null rather than holding the raw text.
-                return JObject.Parse(sURLRespose);
+                return JObject.Parse(sURLResponse);
             }
             catch(Exception ex)
             {
@@ -202,14 +202,14 @@ namespace PProConnect
                                                  "'appId':'TESTAPP'" +
 
                                              "}");
-            JObject jsonRecived = SendHttpsRequest(jsonSend);
+            JObject jsonReceived = SendHttpsRequest(jsonSend);
 
-            if(jsonRecived == null)
+            if(jsonReceived == null)
             {
                 return false;
             }
 
-            return "PASS".Equals((string)jsonRecived["response"]);
+            return "PASS".Equals((string)jsonReceived["response"]);
         }
 
         public bool UserAuthenticate(string sUserId)
@@ -220,18 +220,18 @@ namespace PProConnect
                                                 "'userId':" + JsonConvert.ToString(sUserId) +
                                                     sSetsys + "}");
 
-            JObject jsonRecived = SendHttpsRequest(jsonSend);
-            if (jsonRecived == null)
+            JObject jsonReceived = SendHttpsRequest(jsonSend);
+            if (jsonReceived == null)
             {
                 return false;
             }
 
-            if (!"PASS".Equals((string)jsonRecived["response"]))
+            if (!"PASS".Equals((string)jsonReceived["response"]))
             {
                 return false;
             }
 
-            var responseData = jsonRecived["responseData"];
+            var responseData = jsonReceived["responseData"];
 
             //MCSP Trigger:
             //1, Is provided from a userAuthenticate requrest
@@ -257,13 +257,13 @@ namespace PProConnect
                                                 "'command':'getSettings'" +
                                                     sSetsys + "}");
 
-            JObject jsonRecived = SendHttpsRequest(jsonSend);
-            if (!"PASS".Equals((string)jsonRecived["response"]))
+            JObject jsonReceived = SendHttpsRequest(jsonSend);
+            if (!"PASS".Equals((string)jsonReceived["response"]))
             {
                 return false;
             }
 
-            var responseData = jsonRecived["responseData"];
+            var responseData = jsonReceived["responseData"];
 
             // MBCS is read without a null check, so the response must contain it. IDS below is
             // optional, and without it the previous identifiers are kept.
@@ -308,13 +308,13 @@ namespace PProConnect
                                                 "'command':'getNextBatch'" +
                                                     sSetsys + "}");
 
-            JObject jsonRecived = SendHttpsRequest(jsonSend);
-            if (!"PASS".Equals((string)jsonRecived["response"]))
+            JObject jsonReceived = SendHttpsRequest(jsonSend);
+            if (!"PASS".Equals((string)jsonReceived["response"]))
             {
                 return "";
             }
 
-            var responseData = jsonRecived["responseData"];
+            var responseData = jsonReceived["responseData"];
 
             // The reserved number is cached so that every batch of one SendDocumentData call uses
             // the same scan batch.
