@@ -145,7 +145,7 @@ namespace PProConnect
 
                 if (bDebugMode)
                 {
-                    Console.WriteLine("Response:" + JObject.Parse(sURLResponse)?.ToString());
+                    Console.WriteLine("Response:" + JObject.Parse(sURLResponse).ToString());
                 }
 
                 sLastResponse = sURLResponse;
@@ -271,8 +271,7 @@ namespace PProConnect
             int i = 0;
             foreach (var MBCS in responseData["MBCS"])
             {
-                string sMBCS = (string)MBCS;
-                saMissingBarcodeSupport[i++] = sMBCS;
+                saMissingBarcodeSupport[i++] = (string)MBCS;
             }
 
 
@@ -290,8 +289,7 @@ namespace PProConnect
                 i = 0;
                 foreach (var IDS in responseData["IDS"])
                 {
-                    string sIDS = (string)IDS;
-                    saCompanyIdentifiers[i++] = sIDS;
+                    saCompanyIdentifiers[i++] = (string)IDS;
                 }
             }
 
@@ -318,7 +316,7 @@ namespace PProConnect
 
             // The reserved number is cached so that every batch of one SendDocumentData call uses
             // the same scan batch.
-            sNextBatchNumber = responseData.Value<string>("BTCH"); ;
+            sNextBatchNumber = responseData.Value<string>("BTCH");
 
             return sNextBatchNumber;
         }
@@ -402,7 +400,7 @@ namespace PProConnect
                                                     ",'documentData':" + jaDocumentData.ToString() +
                                                     ",'scanBatch':'" + sNextBatchNumber + "'" +
                                                     ",'scanDate':'" + DateTime.Now.ToString("yyyyMMdd") + "'" +
-                                                    ",'lcFilesToDecode':" + jaLCFilesToDecode?.ToString() +
+                                                    ",'lcFilesToDecode':" + jaLCFilesToDecode.ToString() +
                                                     sSetsys + "}");
 
 
